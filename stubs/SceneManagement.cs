@@ -77,8 +77,9 @@ namespace UnityEngine.SceneManagement
 			var scene = GetSceneByName(sceneName);
 			return nextFrame(() =>
 			{
-				components(scene).ForEach(c => c.sendMessage("OnDestroy"));
-				components(scene).ForEach(c => c._destroyed = c.gameObject._destroyed = true);
+				var sceneComponents = components(scene);
+				sceneComponents.ForEach(c => c.sendMessage("OnDestroy"));
+				sceneComponents.ForEach(c => c._destroyed = c.gameObject._destroyed = true);
 				_scenes.Remove(scene);
 				scene.isLoaded = false;
 			});

@@ -191,10 +191,7 @@ public class SceneConnectorTests
 	public void ConnectorWithAnotherKey_IsNoCounterpart()
 	{
 		defineB(ScenePositioning.Dynamic, "other");
-		load("A");
-		var a = door("A");
-		a.Load();
-		SceneManager.AdvanceFrame();
+		var a = loadLinked();
 		Assert.Null(a.GetCounterpart());
 		Assert.True(a.IsLoading);
 	}
