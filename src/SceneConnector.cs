@@ -59,7 +59,7 @@ public class SceneConnector : MonoBehaviour
 		// becomes active first and the world is re-placed once the old one is gone.
 		if (UnityEngine.SceneManagement.SceneManager.GetActiveScene() == gameObject.scene)
 		{
-			if (!IsLoaded) return;
+			if (!IsLoaded || IsUnloading) return;
 
 			IsUnloading = true;
 
@@ -289,7 +289,7 @@ namespace SceneConnectorCore
 					{
 						staticObject.transform.localPosition -= deltaPosition;
 						staticObject.transform.localPosition = rotatePointAroundPivot(staticObject.transform.localPosition, anchor.position, deltaRotation);
-						staticObject.transform.localRotation *= deltaRotation;
+						staticObject.transform.localRotation = deltaRotation * staticObject.transform.localRotation;
 					}
 				}
 			}
@@ -319,7 +319,7 @@ namespace SceneConnectorCore
 					{
 						staticObject.transform.localPosition -= deltaPosition;
 						staticObject.transform.localPosition = rotatePointAroundPivot(staticObject.transform.localPosition, anchor.position, deltaRotation);
-						staticObject.transform.localRotation *= deltaRotation;
+						staticObject.transform.localRotation = deltaRotation * staticObject.transform.localRotation;
 					}
 				}
 			}
@@ -398,7 +398,7 @@ namespace SceneConnectorCore
 						// position, so the anchor itself stays put while the rest of the scene
 						// swings around it.
 						rootObject.transform.localPosition = rotatePointAroundPivot(rootObject.transform.localPosition, anchor.position, deltaRotation);
-						rootObject.transform.localRotation *= deltaRotation;
+						rootObject.transform.localRotation = deltaRotation * rootObject.transform.localRotation;
 					}
 				}
 			}

@@ -10,13 +10,14 @@ using Xunit;
 public class SceneConnectorTests
 {
 	private readonly List<string> _events = new();
+	private static readonly Quaternion _tilt = Quaternion.AngleAxis(90, new Vector3(1, 0, 0));
 
 	public SceneConnectorTests()
 	{
 		SceneManager.Reset();
 		define("A", "B", 0, new Vector3(0, 0, 5), Quaternion.identity, ScenePositioning.Dynamic, "k");
 		defineB(ScenePositioning.Dynamic, "k");
-		SceneManager.DefineScene("Sky", () => new GameObject("Floor"));
+		SceneManager.DefineScene("Sky", () => new GameObject("Floor").transform.rotation = _tilt);
 		SceneManager.DefineScene("HudSCI", () => new GameObject("Floor"));
 	}
 
@@ -32,6 +33,7 @@ public class SceneConnectorTests
 		near(new Vector3(0, 0, 5), b.transform.position);
 		near(new Vector3(0, 0, -1), b.transform.forward);
 		near(new Vector3(3, 0, 5), floor("B").position);
+		near(new Vector3(0, 0, -1), floor("B").right);
 		Assert.True(a.IsLoaded && b.IsLoaded && !a.IsLoading);
 		Assert.Equal(new[] { "A.IsLoadedChanged", "A.Loaded", "B.LoadedAsCounterpart" }, _events);
 	}
@@ -49,6 +51,7 @@ public class SceneConnectorTests
 		near(new Vector3(-1, 0, 0), a.transform.forward);
 		near(new Vector3(15, 0, -3), floor("A").position);
 		near(new Vector3(15, 0, -3), floor("Sky").position);
+		near(new Vector3(0, 0, 1), floor("Sky").right);
 		near(new Vector3(0, 0, 0), floor("HudSCI").position);
 	}
 
@@ -107,7 +110,9 @@ public class SceneConnectorTests
 	{
 		var a = loadLinked();
 		a.Traverse();
+		a.Traverse();
 		SceneManager.AdvanceFrame();
+		Assert.Single(_events, "A.Unloaded");
 		Assert.Equal("A", SceneManager.GetActiveScene().name);
 		Assert.Null(SceneManager.GetSceneByName("B"));
 		Assert.False(a.IsLoaded);
@@ -123,7 +128,7 @@ public class SceneConnectorTests
 		near(new Vector3(10, 0, 2), a.transform.position);
 		near(new Vector3(5, 0, -8), floor("B").position);
 		near(new Vector3(5, 0, 2), floor("Sky").position);
-		near(new Vector3(1, 0, 0), floor("Sky").forward);
+		near(new Vector3(0, 0, -1), floor("Sky").right);
 		near(new Vector3(0, 0, 0), floor("HudSCI").position);
 		SceneConnectorUtilities.MoveAllScenes(new Vector3(-10, 0, -2));
 		near(new Vector3(0, 0, 0), a.transform.position);
@@ -203,7 +208,8 @@ public class SceneConnectorTests
 	{
 		SceneManager.DefineScene(scene, () =>
 		{
-			new GameObject("Floor").transform.position = new Vector3(floorX, 0, 0);
+			var floor = new GameObject("Floor").transform;
+			(floor.position, floor.rotation) = (new Vector3(floorX, 0, 0), _tilt);
 			var door = new GameObject("Door").AddComponent<SceneConnector>();
 			door.transform.position = doorAt;
 			door.transform.rotation = doorFacing;
