@@ -283,13 +283,13 @@ namespace SceneConnectorCore
 				// scenes ending in the static postfix.
 				if (scene != anchor.gameObject.scene && !scene.name.EndsWith(_staticScenePostfix))
 				{
-					var staticObjects = scene.GetRootGameObjects();
+					var rootObjects = scene.GetRootGameObjects();
 
-					foreach (var staticObject in staticObjects)
+					foreach (var rootObject in rootObjects)
 					{
-						staticObject.transform.localPosition -= deltaPosition;
-						staticObject.transform.localPosition = rotatePointAroundPivot(staticObject.transform.localPosition, anchor.position, deltaRotation);
-						staticObject.transform.localRotation = deltaRotation * staticObject.transform.localRotation;
+						rootObject.transform.localPosition -= deltaPosition;
+						rootObject.transform.localPosition = rotatePointAroundPivot(rootObject.transform.localPosition, anchor.position, deltaRotation);
+						rootObject.transform.localRotation = deltaRotation * rootObject.transform.localRotation;
 					}
 				}
 			}
@@ -313,13 +313,13 @@ namespace SceneConnectorCore
 				// and rotation.
 				if (!sceneConnectors.Any(c => c.gameObject.scene == scene) && !scene.name.EndsWith(_staticScenePostfix))
 				{
-					var staticObjects = scene.GetRootGameObjects();
+					var rootObjects = scene.GetRootGameObjects();
 
-					foreach (var staticObject in staticObjects)
+					foreach (var rootObject in rootObjects)
 					{
-						staticObject.transform.localPosition -= deltaPosition;
-						staticObject.transform.localPosition = rotatePointAroundPivot(staticObject.transform.localPosition, anchor.position, deltaRotation);
-						staticObject.transform.localRotation = deltaRotation * staticObject.transform.localRotation;
+						rootObject.transform.localPosition -= deltaPosition;
+						rootObject.transform.localPosition = rotatePointAroundPivot(rootObject.transform.localPosition, anchor.position, deltaRotation);
+						rootObject.transform.localRotation = deltaRotation * rootObject.transform.localRotation;
 					}
 				}
 			}
@@ -332,14 +332,14 @@ namespace SceneConnectorCore
 			for (int i = 0; i < UnityEngine.SceneManagement.SceneManager.sceneCount; ++i)
 			{
 				var scene = UnityEngine.SceneManagement.SceneManager.GetSceneAt(i);
-				var staticObjects = scene.GetRootGameObjects();
+				var rootObjects = scene.GetRootGameObjects();
 
-				foreach (var staticObject in staticObjects)
+				foreach (var rootObject in rootObjects)
 				{
 					// Scenes whose name ends with the static postfix are never moved.
 					if (!scene.name.EndsWith(_staticScenePostfix))
 					{
-						staticObject.transform.position += delta;
+						rootObject.transform.position += delta;
 					}
 				}
 			}
