@@ -347,9 +347,7 @@ namespace SceneConnectorCore
 
 		static Vector3 rotatePointAroundPivot(Vector3 point, Vector3 pivot, Quaternion rotation)
 		{
-			var dir = point - pivot;
-			point = rotation * dir + pivot;
-			return point;
+			return rotation * (point - pivot) + pivot;
 		}
 
 		static bool alignScene(Vector3 position, Quaternion rotation, Transform anchor, SceneRotation sceneRotation, bool flip, out Vector3 deltaPosition, out Quaternion deltaRotation)
